@@ -222,12 +222,12 @@ internal static class Program
         if (a.Get("--hw") is { } hw) x.HwAccel = Enum<HwAccel>(hw);
         // Any value other than these three names selects H.264 without an error.
         if (a.Get("--codec") is { } codec)
-            x.VideoCodec = codec.ToLowerInvariant() is "h265" or "hevc" or "x265" ? VideoCodec.H265 : VideoCodec.H264;
+            x.VideoCodec = codec.ToLowerInvariant() is "h265" or "hevc" or "x265" ? VideoCodec.Hevc : VideoCodec.H264;
         if (a.Get("-q", "--quality") is { } q) x.Quality = Enum<Quality>(q);
         if (a.Get("--speed") is { } speed) x.Speed = Enum<EncoderSpeed>(speed);
         if (a.Get("--res") is { } res) x.Resolution = int.Parse(res, CultureInfo.InvariantCulture);
         if (a.Has("--keep-temp")) x.KeepTempFiles = true;
-        if (a.Has("--exact")) x.Mode = ExportMode.Exact;
+        if (a.Has("--exact")) x.Mode = ExportMode.ReEncode;
         if (a.Get("--segment-minutes") is { } seg) x.SegmentMinutes = int.Parse(seg, CultureInfo.InvariantCulture);
     }
 
@@ -301,7 +301,7 @@ internal static class Program
         foreach (var w in job.Warnings.Distinct())
             Console.WriteLine("Note: " + w);
         // Render failures arrive through the job status, not as exceptions.
-        if (job.Status != RenderStatus.Completed)
+        if (job.Status != RenderStatus.Done)
         {
             Console.Error.WriteLine("Export failed: " + job.Error);
             Console.Error.WriteLine("Log: " + Log.CurrentFile);
@@ -339,7 +339,7 @@ internal static class Program
         p.Export.Format = ext == ".mkv" ? OutputFormat.Mkv : OutputFormat.Mp4;
         ApplyExportOptions(p, a);
         // This only informs the user; the export still runs, re-encoded.
-        if (p.Export.Mode == ExportMode.LosslessFast && RenderPlanner.WhyNotLossless(p) is { } why)
+        if (p.Export.Mode == ExportMode.Auto && RenderPlanner.WhyNotLossless(p) is { } why)
             Console.WriteLine("Re-encoding: " + why);
         return await RenderAsync(ff, p, a, ct);
     }
@@ -365,7 +365,7 @@ internal static class Program
                 c.TransitionToNext = new Transition { Kind = kind, Duration = dur };
         }
         ApplyExportOptions(p, a);
-        if (p.Export.Mode == ExportMode.LosslessFast && RenderPlanner.WhyNotLossless(p) is { } why)
+        if (p.Export.Mode == ExportMode.Auto && RenderPlanner.WhyNotLossless(p) is { } why)
             Console.WriteLine("Re-encoding: " + why);
         return await RenderAsync(ff, p, a, ct);
     }

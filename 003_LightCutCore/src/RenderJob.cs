@@ -26,7 +26,7 @@ public sealed class RenderJob
     public (double Fraction, PieceStatus Status)? ClipProgress(int clip)
     {
         var mine = Pieces.Where(p => p.Segment.ClipIndex == clip
-            && p.Segment.Kind is SegmentKind.Clip or SegmentKind.TransitionMain or SegmentKind.TransitionTail).ToList();
+            && p.Segment.Kind is SegmentKind.Clip or SegmentKind.Transition).ToList();
         // Null means the clip has no clip or transition pieces.
         if (mine.Count == 0)
             return null;
@@ -34,13 +34,13 @@ public sealed class RenderJob
         // Succeeded and reused pieces count at full weight whatever their Progress says; others
         // count by Progress. With weights 2 and 1, the first succeeded and the second at 0.5, the
         // result is (2 + 0.5) / 3 ≈ 0.83.
-        var done = mine.Sum(p => p.Segment.Weight * (p.Status is PieceStatus.Succeeded or PieceStatus.Reused ? 1 : p.Progress));
+        var done = mine.Sum(p => p.Segment.Weight * (p.Status is PieceStatus.Done or PieceStatus.Reused ? 1 : p.Progress));
         // Failed outranks Running, which outranks everything else. Succeeded is reported only when
         // every piece succeeded or was reused.
         var status = mine.Any(p => p.Status == PieceStatus.Failed) ? PieceStatus.Failed
             : mine.Any(p => p.Status == PieceStatus.Running) ? PieceStatus.Running
-            : mine.All(p => p.Status is PieceStatus.Succeeded or PieceStatus.Reused) ? PieceStatus.Succeeded
-            : PieceStatus.Pending;
+            : mine.All(p => p.Status is PieceStatus.Done or PieceStatus.Reused) ? PieceStatus.Done
+            : PieceStatus.Waiting;
         // A total weight of zero reports 0 rather than dividing by zero.
         return (weight > 0 ? done / weight : 0, status);
     }
@@ -63,7 +63,7 @@ public sealed class RenderJob
     public DateTime? Finished { get; set; }
     public long OutputSize { get; set; }
     public int ReusedPieces { get; set; }
-    public bool IsBusy => Status is RenderStatus.Rendering or RenderStatus.Succeeded or RenderStatus.Failed;
+    public bool IsBusy => Status is RenderStatus.Running or RenderStatus.Done or RenderStatus.Failed;
 }
 
 /// <summary>An export's record of which pieces are done, so the next attempt may reuse them.</summary>

@@ -476,7 +476,7 @@ public static class RenderPlanner
         string aout = needsSilence
             ? ClipFilters.Silence(g, $"{silence}:a", seg.Samples)
             : ClipFilters.Audio(g, AudioStream(c, 0), c, seg.Start, seg.Samples);
-        g.Chain(aout, [], "aout", finish: true);
+        g.Chain(aout, [], "aout", audio: true);
 
         AddSegmentOutput(cmd, plan, seg, g, vout != null);
         return cmd;
@@ -619,7 +619,7 @@ public static class RenderPlanner
         }
         else if (main != "0:a")
         {
-            g.Chain(main, [], "aout", finish: true);
+            g.Chain(main, [], "aout", audio: true);
         }
         // The graph text is empty when there is neither music nor normalisation. The join then
         // maps the concatenated audio directly.
