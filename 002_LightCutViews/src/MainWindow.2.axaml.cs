@@ -208,7 +208,7 @@ public partial class MainWindow
 		};
 
 		TextContentBox.TextChanged += (_, _) =>
-			TextEdit(t => t.Text = TextContentBox.Text ?? "", redraw: true);
+			TextEdit(t => t.Text = TextContentBox.Text ?? "", refreshList: true);
 
 		TextStartBox.LostFocus += (_, _) => ApplyTextTimes();
 		TextEndBox.LostFocus += (_, _) => ApplyTextTimes();
@@ -239,14 +239,14 @@ public partial class MainWindow
 		};
 
 		// Position.
-		TextPositionBox.ItemsSource = AnchorNames.Select(a => a.name).ToList();
+		TextPositionBox.ItemsSource = AnchorNames.Select(a => a.Name).ToList();
 		TextPositionBox.SelectionChanged += (_, _) =>
 		{
 			// SelectedIndex is -1 when nothing is selected, and that would fall outside
 			// AnchorNames.
 			if (TextPositionBox.SelectedIndex >= 0)
 			{
-				TextEdit(t => t.Position = AnchorNames[TextPositionBox.SelectedIndex].anchor, redraw: false);
+				TextEdit(t => t.Position = AnchorNames[TextPositionBox.SelectedIndex].Value, refreshList: false);
 			}
 		};
 
@@ -255,29 +255,29 @@ public partial class MainWindow
 		{
 			TextSizeValue.Text = Inv.F(TextSizeSlider.Value, "0.#") + " %";
 			// Stored to one decimal, matching the "0.#" label.
-			TextEdit(t => t.SizePercent = Math.Round(TextSizeSlider.Value, 1), redraw: false);
+			TextEdit(t => t.SizePercent = Math.Round(TextSizeSlider.Value, 1), refreshList: false);
 		};
 
 		// Colour: a preset list.
-		TextColorBox.ItemsSource = TextColors.Select(c => c.name).ToList();
+		TextColorBox.ItemsSource = TextColors.Select(c => c.Name).ToList();
 		TextColorBox.SelectionChanged += (_, _) =>
 		{
 			// Same guard: -1 would fall outside TextColors.
 			if (TextColorBox.SelectedIndex >= 0)
 			{
-				TextEdit(t => t.Color = TextColors[TextColorBox.SelectedIndex].value, redraw: false);
+				TextEdit(t => t.Color = TextColors[TextColorBox.SelectedIndex].Hex, refreshList: false);
 			}
 		};
 
 		TextFadeSlider.ValueChanged += (_, _) =>
 		{
 			TextFadeValue.Text = Inv.F(TextFadeSlider.Value, "0.0") + " s";
-			TextEdit(t => t.Fade = Math.Round(TextFadeSlider.Value, 1), redraw: false);
+			TextEdit(t => t.Fade = Math.Round(TextFadeSlider.Value, 1), refreshList: false);
 		};
 
 		// The font file.
 		TextFontBox.LostFocus += (_, _) =>
-			TextEdit(t => t.FontFile = TextFontBox.Text?.Trim() ?? "", redraw: false);
+			TextEdit(t => t.FontFile = TextFontBox.Text?.Trim() ?? "", refreshList: false);
 		TextFontBrowseButton.Click += async (_, _) =>
 		{
 			var file = await PickFileAsync("Choose a font", new List<FilePickerFileType>
@@ -289,14 +289,14 @@ public partial class MainWindow
 				return;
 			}
 			TextFontBox.Text = file;
-			TextEdit(t => t.FontFile = file, redraw: false);
+			TextEdit(t => t.FontFile = file, refreshList: false);
 		};
 
 		// Background and outline.
 		TextBackgroundBox.IsCheckedChanged += (_, _) =>
-			TextEdit(t => t.Background = TextBackgroundBox.IsChecked == true, redraw: false);
+			TextEdit(t => t.Background = TextBackgroundBox.IsChecked == true, refreshList: false);
 		TextOutlineBox.IsCheckedChanged += (_, _) =>
-			TextEdit(t => t.Outline = TextOutlineBox.IsChecked == true, redraw: false);
+			TextEdit(t => t.Outline = TextOutlineBox.IsChecked == true, refreshList: false);
 
 		// ---------------------------------------------------------------
 		// Hide details: the blurred areas of the selected clip.

@@ -70,6 +70,38 @@ public partial class MainWindow
         };
     }
 
+    /// <summary>Hooks every export control to the project's ExportSettings.</summary>
+    void SetupExportControls()
+    {
+        ExportText(OutputPathBox, e => e.OutputPath, (e, v) => e.OutputPath = v.Trim().Trim('"'));
+        ExportCombo(FormatBox, Enum.GetValues<OutputFormat>().Select(f => (f, ExportSettings.FormatName(f))).ToArray(), e => e.Format, SetOutputFormat);
+        ExportCombo(ModeBox, [(ExportMode.Auto, "Automatic (lossless when possible)"), (ExportMode.Lossless, "Lossless (fast, cuts at keyframes)"), (ExportMode.ReEncode, "Re-encode (exact to the frame)")],
+            e => e.Mode, (e, v) => e.Mode = v);
+        ExportCombo(CodecBox, [(VideoCodec.H264, "H.264 (plays everywhere)"), (VideoCodec.Hevc, "H.265 / HEVC (smaller files)")], e => e.VideoCodec, (e, v) => e.VideoCodec = v);
+        ExportCombo(QualityBox, [(Quality.Best, "Quality: best"), (Quality.High, "Quality: high"), (Quality.Balanced, "Quality: balanced"), (Quality.Small, "Quality: small file"), (Quality.Smallest, "Quality: smallest file")],
+            e => e.Quality, (e, v) => e.Quality = v);
+        ExportCombo(EncSpeedBox, [(EncoderSpeed.Fastest, "Encoder: fastest"), (EncoderSpeed.Fast, "Encoder: fast"), (EncoderSpeed.Balanced, "Encoder: balanced"), (EncoderSpeed.Slow, "Encoder: slow (smaller)"), (EncoderSpeed.Slowest, "Encoder: slowest (smallest)")],
+            e => e.Speed, (e, v) => e.Speed = v);
+        ExportCombo(HardwareBox, Enum.GetValues<HwAccel>().Select(h => (h, "Encoder hardware: " + FFmpeg.HwName(h))).ToArray(), e => e.HwAccel, (e, v) => e.HwAccel = v);
+        ExportCombo(ResolutionBox, [(0, "Size: same as the source"), (2160, "Size: 2160p (4K)"), (1440, "Size: 1440p"), (1080, "Size: 1080p (Full HD)"), (720, "Size: 720p"), (480, "Size: 480p"), (360, "Size: 360p")],
+            e => e.Resolution, (e, v) => e.Resolution = v);
+        ExportCombo(AspectBox, [("", "Shape: same as the source"), ("16:9", "Shape: 16:9"), ("9:16", "Shape: 9:16 (phone)"), ("4:3", "Shape: 4:3"), ("1:1", "Shape: 1:1 (square)"), ("21:9", "Shape: 21:9")],
+            e => e.AspectRatio, (e, v) => e.AspectRatio = v);
+        ExportCombo(FrameRateBox, [("", "Frame rate: same as the source"), ("24000/1001", "23.976 fps"), ("24", "24 fps"), ("25", "25 fps"), ("30000/1001", "29.97 fps"), ("30", "30 fps"), ("50", "50 fps"), ("60000/1001", "59.94 fps"), ("60", "60 fps")],
+            e => e.FrameRate, (e, v) => e.FrameRate = v);
+        ExportCombo(FitBox, [(FitMode.Fit, "Fit (black bars)"), (FitMode.Fill, "Fill (crop the edges)"), (FitMode.Stretch, "Stretch")], e => e.Fit, (e, v) => e.Fit = v);
+        ExportCombo(AudioBitrateBox, [(128, "Sound: 128 kbit/s"), (160, "Sound: 160 kbit/s"), (192, "Sound: 192 kbit/s"), (256, "Sound: 256 kbit/s"), (320, "Sound: 320 kbit/s")],
+            e => e.AudioBitrate, (e, v) => e.AudioBitrate = v);
+        ExportText(MusicPathBox, e => e.MusicPath, (e, v) => e.MusicPath = v.Trim().Trim('"'));
+        ExportSlider(MusicVolumeSlider, MusicVolumeValue, e => e.MusicVolumeDb, (e, v) => e.MusicVolumeDb = Math.Round(v), v => Inv.F(v, "0") + " dB");
+        ExportCheck(MusicLoopBox, e => e.MusicLoop, (e, v) => e.MusicLoop = v);
+        ExportCheck(MusicDuckBox, e => e.MusicDucking, (e, v) => e.MusicDucking = v);
+        ExportText(TempFolderBox, e => e.TempFolder, (e, v) => e.TempFolder = v.Trim().Trim('"'));
+        LogoPositionBox.ItemsSource = LogoPositions.Select(l => l.Name).ToList();
+        _exportUi.Add(LoadLogoToUi);
+        _exportUi.Add(LoadSplitToUi);
+    }
+
     void LoadExportToUi()
     {
         var was = _loading;
@@ -85,9 +117,9 @@ public partial class MainWindow
     void UpdateExportStates()
     {
         var audio = Ex.IsAudioOnly;
-        // Encoding controls apply only to video exports outside Fast mode, and are locked while
+        // Encoding controls apply only to video exports outside Lossless mode, and are locked while
         // exporting.
-        var encoding = !audio && Ex.Mode != ExportMode.Fast;
+        var encoding = !audio && Ex.Mode != ExportMode.Lossless;
         foreach (Control ctl in new Control[] { ResolutionBox, AspectBox, FrameRateBox, FitBox, CodecBox, QualityBox, EncSpeedBox, HardwareBox, DetectHwButton })
             ctl.IsEnabled = encoding && !Exporting;
         ModeBox.IsEnabled = !audio && !Exporting;
@@ -95,7 +127,7 @@ public partial class MainWindow
         MusicLoopBox.IsEnabled = MusicDuckBox.IsEnabled = MusicVolumeSlider.IsEnabled = hasMusic;
         var hasLogo = _project.Watermark.IsSet;
         LogoPositionBox.IsEnabled = LogoSizeSlider.IsEnabled = LogoOpacitySlider.IsEnabled = hasLogo;
-        AudioBitrateBox.IsEnabled = Ex.Format != OutputFormat.WavPcm; // WAV is lossless
+        AudioBitrateBox.IsEnabled = Ex.Format != OutputFormat.Wav; // WAV is lossless
     }
 
     // A setting changed by hand: refresh size estimate, save later, redo the preview.
@@ -196,7 +228,7 @@ public partial class MainWindow
         // Marked unsaved because the restored state need not match the saved file.
         _dirty = true;
         _summaryDirty = true;
-        SyncRows(resort: true);
+        SyncRows(force: true);
         // Keeps the same clip index where possible. An empty project gives -1.
         SelectClip(Math.Min(keep, _project.Clips.Count - 1), true);
         LoadExportToUi();
@@ -228,8 +260,8 @@ public partial class MainWindow
         _dirty = dirty;
         _summaryDirty = true;
         _filmFor = null;
-        SyncRows(resort: true);
-        SelectClip(p.Clips.Count > 0 ? 0 : -1, playerToo: false);
+        SyncRows(force: true);
+        SelectClip(p.Clips.Count > 0 ? 0 : -1, keepPosition: false);
         LoadExportToUi();
         // Reset after the new project is in place so the baseline snapshot is of it.
         ResetHistory();

@@ -163,7 +163,7 @@ public partial class MainWindow
         // on.
         TextSizeSlider.Value = t?.SizePercent ?? 6;
         TextSizeValue.Text = Inv.F(TextSizeSlider.Value, "0.#") + " %";
-        var color = t is null ? -1 : Array.FindIndex(TextColors, c => string.Equals(c.Value, t.Color, StringComparison.OrdinalIgnoreCase));
+        var color = t is null ? -1 : Array.FindIndex(TextColors, c => string.Equals(c.Hex, t.Color, StringComparison.OrdinalIgnoreCase));
         TextColorBox.SelectedIndex = t is null ? -1 : Math.Max(0, color);
         TextFadeSlider.Value = t?.Fade ?? 0.3;
         TextFadeValue.Text = Inv.F(TextFadeSlider.Value, "0.0") + " s";

@@ -68,7 +68,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task<bool> SaveAsync(bool saveAs)
+    private async Task<bool> SaveAsync(bool saveAs = false)
     {
         // Text still being edited in a box is written into the project first, or it would be
         // missing from the saved file.
@@ -417,7 +417,7 @@ public partial class MainWindow : Window
     {
         // Without a known frame rate, 25 fps is assumed. Max(1, ...) keeps one step at most 1 s,
         // and 30 fps gives about 0.0333 s.
-        double fps = Sel?.SourceFps is > 0 ? Sel.SourceFps.Value : 25;
+        double fps = Sel?.SourceFps is > 0 ? Sel.SourceFps : 25;
         return 1.0 / Math.Max(1, fps);
     }
 
@@ -687,6 +687,7 @@ public partial class MainWindow : Window
         // The scale uses the clip's DisplayWidth, not the bitmap width, because crop and blur
         // areas are in source pixels and the preview bitmap is downscaled.
         double s = fw / clip.DisplayWidth;
+        var map = new FrameMap(s, (fx, fy));
         Rect? crop = clip.Crop;
         if (crop != null && !crop.IsEmpty)
         {
@@ -697,16 +698,16 @@ public partial class MainWindow : Window
             double h = crop.H * s;
             // Top and bottom strips span the full frame width. Left and right strips cover only
             // the crop's height, so no area is darkened twice.
-            AddDim(fx, fy, fw, y - fy);
-            AddDim(fx, y + h, fw, fy + fh - y - h);
-            AddDim(fx, y, x - fx, h);
-            AddDim(x + w, y, fx + fw - x - w, h);
-            DrawBox(crop, Palette.Crop, CropDrawToggle.IsChecked == true ? 2 : 1);
+            Shade(fx, fy, fw, y - fy, map);
+            Shade(fx, y + h, fw, fy + fh - y - h, map);
+            Shade(fx, y, x - fx, h, map);
+            Shade(x + w, y, fx + fw - x - w, h, map);
+            Stroke(crop, Palette.Crop, CropDrawToggle.IsChecked == true ? 2 : 1, null, map);
         }
 
         for (int i = 0; i < clip.Blurs.Count; i++)
         {
-            DrawBox(clip.Blurs[i].Area, Palette.Blur, i == _blurIndex && BlurDrawToggle.IsChecked == true ? 2.5 : 1);
+            Stroke(clip.Blurs[i].Area, Palette.Blur, i == _blurIndex && BlurDrawToggle.IsChecked == true ? 2.5 : 1, null, map);
         }
     }
 

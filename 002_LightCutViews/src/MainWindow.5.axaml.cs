@@ -135,7 +135,7 @@ namespace LightCut.Views
 
         // ---- shared helpers -------------------------------------------
 
-        private async Task<string> PickFileAsync(string title, List<FilePickerFileType> types)
+        private async Task<string> PickFileAsync(string title, IReadOnlyList<FilePickerFileType>? types = null)
         {
             var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
             {

@@ -70,7 +70,7 @@ public partial class MainWindow
         Avalonia.Media.Color.Parse("#84CC16"),
     };
 
-    internal static string Hg(double v) => v == 0 ? "0" : ((v > 0 ? "+" : "") + Inv.F(v, "0"));
+    internal static string FormatSigned(double v) => v == 0 ? "0" : ((v > 0 ? "+" : "") + Inv.F(v, "0"));
 
     private async void OutputBrowse(object? s, RoutedEventArgs e) => await BrowseOutputAsync();
 

@@ -147,7 +147,7 @@ public partial class MainWindow
             // thumbnail has arrived.
             var img = new Image { Stretch = Stretch.UniformToFill, Height = 46, Cursor = new Cursor(StandardCursorType.Hand) };
             ToolTip.SetTip(img, TimeText.Format(t));
-            img.PointerPressed += (_, _) => SetPosition(t, send: false);
+            img.PointerPressed += (_, _) => SetPosition(t, fromScrubber: false);
             images.Add(img);
         }
         Filmstrip.ItemsSource = images;
@@ -311,7 +311,7 @@ public partial class MainWindow
                 if (info.Duration <= 0)
                     throw new InvalidDataException("the length of the video cannot be read (damaged file?)");
 
-                var clip = Clip.FromMedia(info);
+                var clip = LightCut.Core.Clip.FromMedia(info);
                 _project.Clips.Insert(insertAt++, clip);
                 added++;
                 Log.Info($"Added {path}: {info.Summary}, {Format.Duration(TimeSpan.FromSeconds(info.Duration))}");

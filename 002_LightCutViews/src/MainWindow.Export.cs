@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using LightCut.Core;
-using LightCut.Services;
 
 namespace LightCut.Views;
 
@@ -116,7 +115,7 @@ public partial class MainWindow
         // No sleep or shutdown after a stop, a failure or while the window is being closed.
         if (stopped || _forceClose) return;
 
-        if (_renderer.Job.Status == RenderStatus.Done && _settings.WhenDone != WhenDone.DoNothing)
+        if (_renderer.Job.Status == RenderStatus.Done && _settings.WhenDone != WhenDone.Nothing)
             await PowerCountdownAsync(_settings.WhenDone);
     }
 
@@ -125,7 +124,7 @@ public partial class MainWindow
     {
         // The check is skipped when it cannot matter. Automatic still goes through it whenever
         // lossless is possible.
-        if (_ff is null || Ex.Mode == ExportMode.Reencode || Ex.IsAudioOnly || RenderPlanner.WhyNotLossless(_project) is not null)
+        if (_ff is null || Ex.Mode == ExportMode.ReEncode || Ex.IsAudioOnly || RenderPlanner.WhyNotLossless(_project) is not null)
             return Ex.Mode;
         List<LosslessCut> cuts;
         try
@@ -163,7 +162,7 @@ public partial class MainWindow
 
         // Button indexes depend on canCopy. Without Fast, index 1 is Cancel, so it falls through
         // to null.
-        if (answer == 0) return ExportMode.Reencode;
+        if (answer == 0) return ExportMode.ReEncode;
         if (canCopy && answer == 1) return ExportMode.Lossless;
         return null;     // Cancel
     }
@@ -302,7 +301,7 @@ public partial class MainWindow
         foreach (var old in Directory.EnumerateFiles(folder, "preview-*")) { try { File.Delete(old); } catch {} }
         miniProject.Export.OutputPath = Path.Join(folder, $"preview-{DateTime.Now:HHmmss}{(Ex.IsAudioOnly ? Ex.Extension : ".mp4")}");
         if (!Ex.IsAudioOnly) miniProject.Export.Format = OutputFormat.Mp4;
-        miniProject.Export.Mode = ExportMode.Reencode;
+        miniProject.Export.Mode = ExportMode.ReEncode;
         miniProject.Export.Speed = EncoderSpeed.Fast;   // quick output just for checking
         miniProject.Export.TempFolder = folder;
         miniProject.Export.KeepTempFiles = false;
@@ -356,10 +355,10 @@ public partial class MainWindow
             // The playhead inside the clip with the edited view shows gives the rendered frame
             // with effects. Otherwise the raw source frame is saved.
             if (_pos >= clip.In && _pos <= clip.Out && ViewOriginalRadio.IsChecked != true)
-                await _preview.SaveSnapshotAsync(_project.Clone(), _sel, ClipTime(clip, _pos), path);
+                await _preview.SaveSnapshotAsync(_project.Clone(), _sel, ClipTime(clip, _pos), path, CancellationToken.None);
             else
             {
-                var bytes = await _preview.OriginalFrameAsync(clip, _pos, 8192, 8192)
+                var bytes = await _preview.OriginalFrameAsync(clip, _pos, 8192, 8192, CancellationToken.None)
                     ?? throw new ConversionException("No picture at this position.");
                 await File.WriteAllBytesAsync(path, bytes);
             }
@@ -516,7 +515,7 @@ public partial class MainWindow
         if (_project.Clips.Count == 0) { ModeHint.Text = ""; ExportSummary.Text = ""; DrawResultBar(); return; }
         var why = RenderPlanner.WhyNotLossless(_project);
         // Automatic counts as lossless whenever lossless is possible.
-        bool lossless = Ex.Mode != ExportMode.Reencode && why is null;
+        bool lossless = Ex.Mode != ExportMode.ReEncode && why is null;
         ModeHint.Text = Ex.IsAudioOnly ? "Only the sound is exported."
             : lossless ? "✓ Lossless: very fast, no quality loss. A clip starts at the first keyframe at or after its start (you are asked first when that is more than 1 s later); use Re-encode for frame-exact cuts."
             : Ex.Mode == ExportMode.Lossless ? "⚠ Not possible: " + why

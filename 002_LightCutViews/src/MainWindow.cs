@@ -56,7 +56,7 @@ public partial class MainWindow : Window
 
     // --- FFmpeg ---------------------------------------------------------
 
-    (VideoCodec, HwAccel) _hwFor = ((VideoCodec)(-1), (HwAccel)(-1));
+    (VideoCodec Codec, HwAccel Hw) _hwFor = ((VideoCodec)(-1), (HwAccel)(-1));
 
     /// <summary>
     /// False when no render task has been started, as well as after it finishes.
@@ -142,13 +142,13 @@ public partial class MainWindow : Window
 
         // Ignored while _loading is set or with no clip selected, so value changes made from code
         // during loading do not move the position.
-        Scrubber.ValueChanged += (_, _) => { if (_loading || Sel == null) return; SetPosition(Scrubber.Value, seek: true); };
+        Scrubber.ValueChanged += (_, _) => { if (_loading || Sel == null) return; SetPosition(Scrubber.Value, fromScrubber: true); };
         PositionBox.KeyDown += (_, e) =>
         {
             if (e.Key != Key.Enter) return;
             e.Handled = true;
             // Text that does not parse is replaced by the current position.
-            if (TimeText.Parse(PositionBox.Text) is { } t) SetPosition(t, seek: false);
+            if (TimeText.Parse(PositionBox.Text) is { } t) SetPosition(t, fromScrubber: false);
             else PositionBox.Text = TimeText.Format(_pos);
         };
         GoStartButton.Click += (_, _) => { if (Sel is { } c) SetPosition(c.In, false); };
@@ -177,13 +177,16 @@ public partial class MainWindow : Window
         OverlayCanvas.PointerReleased += OnOverlayReleased;
         PreviewBorder.SizeChanged += (_, _) => { DrawOverlay(); RequestPreview(); };
 
+        Filmstrip.ItemsPanel = SingleRowItemsPanel;
+        ClipGrid.Columns.Add(new DataGridTemplateColumn { Header = "Clip", CellTemplate = FileNameCellTemplate, Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
+        ClipGrid.Columns.Add(new DataGridTemplateColumn { Header = "Cut, edits and progress", CellTemplate = ProgressCellTemplate, Width = new DataGridLength(2, DataGridLengthUnitType.Star) });
         ClipGrid.ItemsSource = _view;
         ClipGrid.SelectionChanged += (_, _) =>
         {
             // Nothing happens when the grid lands on the clip that is already selected.
             if (_loading) return;
             var i = ClipGrid.SelectedItem is ClipRow r ? _project.Clips.IndexOf(r.Clip) : -1;
-            if (i != _sel) SelectClip(i, reselect: false);
+            if (i != _sel) SelectClip(i, keepPosition: false);
         };
         // The Delete key removes the selected clip before the grid handles it.
         ClipGrid.AddHandler(InputElement.KeyDownEvent, (_, e) =>
@@ -204,7 +207,7 @@ public partial class MainWindow : Window
             // Each entry is start x, end x and clip index. The end gets 2 px of slack, and the
             // first match wins.
             foreach (var (s, w, i) in _resultHits)
-                if (x >= s && x <= w + 2) { if (i != _sel) SelectClip(i, reselect: false); ClipGrid.Focus(); break; }
+                if (x >= s && x <= w + 2) { if (i != _sel) SelectClip(i, keepPosition: false); ClipGrid.Focus(); break; }
         };
 
         MoveUpButton.Click += (_, _) => MoveClip(-1);
@@ -216,7 +219,6 @@ public partial class MainWindow : Window
         _timer.Start();
 
         Opened += async (_, _) => await OnOpenedAsync();
-        Closing += OnClosing;
 
         ResetHistory();
         SelectClip(-1, false);
