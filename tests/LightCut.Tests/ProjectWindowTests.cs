@@ -1,0 +1,102 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using LightCut.Core;
+using LightCut.Views;
+
+namespace LightCut.Tests;
+
+/// <summary>Project files and closing.</summary>
+[Collection("window")]
+public class ProjectWindowTests : WindowTest
+{
+    static string ProjectOf(params string[] videos)
+    {
+        var p = new Project { Clips = videos.Select(v => Clip.FromMedia(Media.Probe(v))).ToList() };
+        var path = Path.Join(Media.NewFolder("proj"), $"p{videos.Length}.lcproj");
+        p.Save(path);
+        return path;
+    }
+
+    [Fact]
+    public void Save_keeps_the_previous_file_as_bak()
+    {
+        Ui(async () =>
+        {
+            await OpenAsync(Media.A);
+            await Until(() => Rows == 1);
+            var path = await SaveProjectAsync();
+            Assert.Contains("p", Get<TextBlock>("ProjectNameText").Text);
+            Type("InBox", "0:00:02");
+            Click("SaveButton");
+            await Settle();
+            Assert.Equal(2, Project.Load(path).Clips[0].In);
+            Assert.Equal(0, Project.Load(path + ".bak").Clips[0].In);
+            Assert.DoesNotContain("●", Get<TextBlock>("ProjectNameText").Text);
+        });
+    }
+
+    [Fact]
+    public void Open_by_dialog_recent_list_and_drop()
+    {
+        var one = ProjectOf(Media.A);
+        var two = ProjectOf(Media.A, Media.B);
+        Ui(async () =>
+        {
+            await OpenAsync();
+            Pickers.Answers.Enqueue([one]);
+            Click("OpenButton");
+            await Until(() => Rows == 1);
+
+            var data = new DataTransfer();
+            var item = new DataTransferItem();
+            item.SetFile(Pickers.Files(two)[0]);
+            data.Add(item);
+            W.RaiseEvent(new DragEventArgs(DragDrop.DropEvent, data, W, default, KeyModifiers.None));
+            await Until(() => Rows == 2);
+
+            Click("RecentButton");
+            await Settle();
+            var recent = W.GetVisualDescendants().OfType<MenuItem>().Select(m => m.Header as string).ToList();
+            Assert.Equal([two, one], recent);
+            W.GetVisualDescendants().OfType<MenuItem>().Last().RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            await Until(() => Rows == 1);
+        });
+    }
+
+    [Fact]
+    public void New_asks_about_unsaved_changes()
+    {
+        Ui(async () =>
+        {
+            await OpenAsync(Media.A);
+            await Until(() => Rows == 1);
+            Click("NewButton");
+            await AnswerAsync("Unsaved changes", "Cancel");
+            Assert.Equal(1, Rows);
+            Click("NewButton");
+            await AnswerAsync("Unsaved changes", "Don't save");
+            await Until(() => Rows == 0);
+            Assert.Equal("", Get<TextBox>("OutputPathBox").Text);
+        });
+    }
+
+    [Fact]
+    public void Closing_with_unsaved_changes_asks_and_the_size_is_kept()
+    {
+        Ui(async () =>
+        {
+            await OpenAsync(Media.A);
+            await Until(() => Rows == 1);
+            W.Width = 1234;
+            W.Close();
+            await AnswerAsync("Unsaved changes", "Cancel");
+            Assert.True(W.IsVisible);
+            W.Close();
+            await AnswerAsync("Unsaved changes", "Don't save");
+            await Until(() => !W.IsVisible);
+            Assert.Equal(1234, AppSettings.Load().WindowWidth);
+        });
+    }
+}
