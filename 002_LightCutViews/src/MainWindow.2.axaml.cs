@@ -207,8 +207,9 @@ public partial class MainWindow
 			ClipChanged(true);
 		};
 
-		TextContentBox.TextChanged += (_, _) =>
-			TextEdit(t => t.Text = TextContentBox.Text ?? "", refreshList: true);
+		// The Text property, not the later TextChanged, so filling the box under _loading writes nothing back.
+		TextContentBox.PropertyChanged += (_, e) =>
+			{ if (e.Property == TextBox.TextProperty) TextEdit(t => t.Text = TextContentBox.Text ?? "", refreshList: true); };
 
 		TextStartBox.LostFocus += (_, _) => ApplyTextTimes();
 		TextEndBox.LostFocus += (_, _) => ApplyTextTimes();

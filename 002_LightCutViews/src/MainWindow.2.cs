@@ -46,11 +46,12 @@ public partial class MainWindow
 
     void ExportText(TextBox box, Func<ExportSettings,string> get, Action<ExportSettings,string> set)
     {
-        // A null Text is stored as "". Every keystroke marks the project changed.
+        // A null Text is stored as "". Every keystroke marks the project changed. TextChanged comes
+        // later, after _loading is over, so the Text property itself is watched.
         _exportUi.Add(() => box.Text = get(Ex));
-        box.TextChanged += (_, _) =>
+        box.PropertyChanged += (_, e) =>
         {
-            if (_loading) return;
+            if (_loading || e.Property != TextBox.TextProperty) return;
             set(Ex, box.Text ?? "");
             ExportChanged();
         };

@@ -114,9 +114,11 @@ public partial class MainWindow
     }
     private void LogoPathChanged(object? s, TextChangedEventArgs e)
     {
-        if (_loading) return;
+        // TextChanged arrives after _loading is over, so text that LoadLogoToUi put in is no edit.
+        var path = LogoPathBox.Text?.Trim().Trim('"') ?? "";
+        if (_loading || path == _project.Watermark.ImagePath) return;
         // Strips spaces and then quotes, so a pasted quoted path still works.
-        _project.Watermark.ImagePath = LogoPathBox.Text?.Trim().Trim('"') ?? "";
+        _project.Watermark.ImagePath = path;
         ExportChanged();
     }
     private async void LogoBrowse(object? s, RoutedEventArgs e)

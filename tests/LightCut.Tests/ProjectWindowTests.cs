@@ -14,6 +14,8 @@ public class ProjectWindowTests : WindowTest
     static string ProjectOf(params string[] videos)
     {
         var p = new Project { Clips = videos.Select(v => Clip.FromMedia(Media.Probe(v))).ToList() };
+        p.Export.OutputPath = Path.Join(Media.Folder, "result.mp4");
+        p.Watermark.ImagePath = Path.Join(Media.Folder, "logo.png");
         var path = Path.Join(Media.NewFolder("proj"), $"p{videos.Length}.lcproj");
         p.Save(path);
         return path;
@@ -48,6 +50,8 @@ public class ProjectWindowTests : WindowTest
             Pickers.Answers.Enqueue([one]);
             Click("OpenButton");
             await Until(() => Rows == 1);
+            await Settle();
+            Assert.Equal("p1 · 1 clip · 0:00:10", Get<TextBlock>("ProjectNameText").Text);
 
             var data = new DataTransfer();
             var item = new DataTransferItem();

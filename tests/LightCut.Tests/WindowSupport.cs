@@ -11,7 +11,7 @@ namespace LightCut.Tests;
 
 public static class TestApp
 {
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions { OverlayPopups = true }).AfterSetup(_ => Pickers.Register());
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { OverlayPopups = true, UseHeadlessDrawing = false }).AfterSetup(_ => Pickers.Register());
 }
 
 /// <summary>Window tests share one headless UI thread and one data folder at a time, so they run one after another.</summary>
