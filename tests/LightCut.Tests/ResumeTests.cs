@@ -9,8 +9,10 @@ public class ResumeTests
     static readonly string Long = Media.Make("long.mp4", 130, "320x240");
     readonly Cli _cli = new();
 
+    (string Project, string Output) StoppedRender() => StoppedRender(_cli);
+
     /// <summary>Starts a three-piece render and presses Ctrl+C once its first piece is done.</summary>
-    (string Project, string Output) StoppedRender()
+    internal static (string Project, string Output) StoppedRender(Cli _cli)
     {
         var folder = Media.NewFolder("resume");
         var proj = Path.Join(folder, "long.lcproj");

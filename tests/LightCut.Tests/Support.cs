@@ -57,7 +57,7 @@ public static class Media
     static FFmpeg InitFF()
     {
         var ff = FFmpeg.Locate(null) ?? throw new InvalidOperationException("ffmpeg is needed for the tests");
-        ff.InitAsync().GetAwaiter().GetResult();
+        Task.Run(() => ff.InitAsync()).GetAwaiter().GetResult();
         return ff;
     }
 
@@ -71,12 +71,14 @@ public static class Media
         args.AddRange(["-c:v", "libx264", "-preset", "ultrafast", "-g", "50", "-keyint_min", "50", "-sc_threshold", "0", "-pix_fmt", "yuv420p"]);
         if (audio) args.AddRange(["-c:a", "aac", "-shortest"]);
         args.Add(path);
-        var r = FFmpeg.RunAsync(FF.FFmpegPath, args, default).GetAwaiter().GetResult();
+        var exe = FF.FFmpegPath;   // read here: the worker thread must not touch this class while it is being set up
+        var r = Task.Run(() => FFmpeg.RunAsync(exe, args, default)).GetAwaiter().GetResult();
         if (r.ExitCode != 0) throw new InvalidOperationException(r.Error);
         return path;
     }
 
-    public static MediaInfo Probe(string path) => MediaInfo.ProbeAsync(FF, path).GetAwaiter().GetResult();
+    /// <summary>Waits on a worker thread, so it may be called from the window's UI thread as well.</summary>
+    public static MediaInfo Probe(string path) => Task.Run(() => MediaInfo.ProbeAsync(FF, path)).GetAwaiter().GetResult();
 
     public static FFmpeg FFmpeg => FF;
 }

@@ -92,6 +92,13 @@ public abstract class WindowTest : IDisposable
         b.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter, Source = b });
     }
 
+    /// <summary>A button without a name, found by its caption beside a named box.</summary>
+    protected void ClickBeside(string box, string caption)
+    {
+        var panel = (Panel)Get<Control>(box).Parent!;
+        panel.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == caption).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    }
+
     protected void Click(string button) => Get<Button>(button).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     /// <summary>Waits for a dialog of the window and returns it.</summary>
@@ -116,7 +123,8 @@ public abstract class WindowTest : IDisposable
     protected static async Task<string> AnswerAsync(string title, string button)
     {
         var d = await DialogAsync(title);
-        var text = string.Join("\n", d.GetLogicalDescendants().OfType<SelectableTextBlock>().Select(t => t.Text));
+        var text = string.Join("\n", d.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text)
+            .Concat(d.GetLogicalDescendants().OfType<TextBox>().Select(t => t.Text)));
         var b = d.GetLogicalDescendants().OfType<Button>().First(x => x.Content as string == button);
         b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await Settle(100);
