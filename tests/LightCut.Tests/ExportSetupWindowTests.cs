@@ -11,8 +11,6 @@ namespace LightCut.Tests;
 [Collection("window")]
 public class ExportSetupWindowTests : WindowTest
 {
-    string Status => Get<TextBlock>("StatusText").Text ?? "";
-    T Box<T>(string name) where T : Control => Get<T>(name);
 
     static void FFmpegMakes(params string[] args)
     {
@@ -36,51 +34,51 @@ public class ExportSetupWindowTests : WindowTest
             Pickers.Answers.Enqueue([output]);
             Click("OutputBrowseButton");
             await Settle(100);
-            Assert.Equal(output, Box<TextBox>("OutputPathBox").Text);
-            Box<ComboBox>("FormatBox").SelectedIndex = 1;
+            Assert.Equal(output, Get<TextBox>("OutputPathBox").Text);
+            Get<ComboBox>("FormatBox").SelectedIndex = 1;
             await Settle(100);
-            Assert.Equal(Path.ChangeExtension(output, ".mkv"), Box<TextBox>("OutputPathBox").Text);
-            Box<ComboBox>("FormatBox").SelectedIndex = 5;
+            Assert.Equal(Path.ChangeExtension(output, ".mkv"), Get<TextBox>("OutputPathBox").Text);
+            Get<ComboBox>("FormatBox").SelectedIndex = 5;
             await Settle(300);
-            Assert.False(Box<ComboBox>("AudioBitrateBox").IsEnabled);
-            Assert.Equal("Only the sound is exported.", Box<TextBlock>("ModeHint").Text);
-            Box<ComboBox>("FormatBox").SelectedIndex = 0;
-            Box<ComboBox>("ModeBox").SelectedIndex = 2;
+            Assert.False(Get<ComboBox>("AudioBitrateBox").IsEnabled);
+            Assert.Equal("Only the sound is exported.", Get<TextBlock>("ModeHint").Text);
+            Get<ComboBox>("FormatBox").SelectedIndex = 0;
+            Get<ComboBox>("ModeBox").SelectedIndex = 2;
             await Settle(300);
-            Assert.Equal("Re-encoding (exact to the frame).", Box<TextBlock>("ModeHint").Text);
+            Assert.Equal("Re-encoding (exact to the frame).", Get<TextBlock>("ModeHint").Text);
 
-            Box<ComboBox>("CodecBox").SelectedIndex = 1;
-            Box<ComboBox>("QualityBox").SelectedIndex = 3;
-            Box<ComboBox>("EncSpeedBox").SelectedIndex = 0;
-            Box<ComboBox>("HardwareBox").SelectedIndex = 6;       // VA-API
-            await Until(() => Box<TextBlock>("HardwareStatus").Text == "⚠ No working hardware encoder for this codec — the CPU is used.");
-            Box<ComboBox>("ResolutionBox").SelectedIndex = 5;     // 480
-            Box<ComboBox>("AspectBox").SelectedIndex = 4;         // 1:1
-            Box<ComboBox>("FrameRateBox").SelectedIndex = 3;      // 25
-            Box<ComboBox>("FitBox").SelectedIndex = 1;            // fill
-            Box<ComboBox>("AudioBitrateBox").SelectedIndex = 3;   // 256
+            Get<ComboBox>("CodecBox").SelectedIndex = 1;
+            Get<ComboBox>("QualityBox").SelectedIndex = 3;
+            Get<ComboBox>("EncSpeedBox").SelectedIndex = 0;
+            Get<ComboBox>("HardwareBox").SelectedIndex = 6;       // VA-API
+            await Until(() => Get<TextBlock>("HardwareStatus").Text == "⚠ No working hardware encoder for this codec — the CPU is used.");
+            Get<ComboBox>("ResolutionBox").SelectedIndex = 5;     // 480
+            Get<ComboBox>("AspectBox").SelectedIndex = 4;         // 1:1
+            Get<ComboBox>("FrameRateBox").SelectedIndex = 3;      // 25
+            Get<ComboBox>("FitBox").SelectedIndex = 1;            // fill
+            Get<ComboBox>("AudioBitrateBox").SelectedIndex = 3;   // 256
             await Settle(300);
-            Assert.Equal("Result: 480×480 25 fps, 0:00:10", Box<TextBlock>("ExportSummary").Text);
+            Assert.Equal("Result: 480×480 25 fps, 0:00:10", Get<TextBlock>("ExportSummary").Text);
 
             Pickers.Answers.Enqueue([music]);
             ClickBeside("MusicPathBox", "…");
             await Settle(100);
-            Assert.Equal(music, Box<TextBox>("MusicPathBox").Text);
+            Assert.Equal(music, Get<TextBox>("MusicPathBox").Text);
             ClickBeside("MusicPathBox", "✕");
             await Settle(100);
-            Assert.Equal("", Box<TextBox>("MusicPathBox").Text);
-            Box<TextBox>("MusicPathBox").Text = music;
-            Box<Slider>("MusicVolumeSlider").Value = -6;
-            Box<CheckBox>("MusicLoopBox").IsChecked = false;
-            Box<CheckBox>("MusicDuckBox").IsChecked = false;
+            Assert.Equal("", Get<TextBox>("MusicPathBox").Text);
+            Get<TextBox>("MusicPathBox").Text = music;
+            Get<Slider>("MusicVolumeSlider").Value = -6;
+            Get<CheckBox>("MusicLoopBox").IsChecked = false;
+            Get<CheckBox>("MusicDuckBox").IsChecked = false;
             Pickers.Answers.Enqueue([logo]);
             ClickBeside("LogoPathBox", "…");
             await Settle(100);
-            Box<ComboBox>("LogoPositionBox").SelectedIndex = 2;   // bottom right
-            Box<Slider>("LogoSizeSlider").Value = 30;
-            Box<Slider>("LogoOpacitySlider").Value = 0.5;
-            Box<NumericUpDown>("SegmentBox").Value = 2;
-            Box<TextBox>("TempFolderBox").Text = Path.Join(folder, "tmp");
+            Get<ComboBox>("LogoPositionBox").SelectedIndex = 2;   // bottom right
+            Get<Slider>("LogoSizeSlider").Value = 30;
+            Get<Slider>("LogoOpacitySlider").Value = 0.5;
+            Get<NumericUpDown>("SegmentBox").Value = 2;
+            Get<TextBox>("TempFolderBox").Text = Path.Join(folder, "tmp");
             await Settle(100);
 
             var p = Project.Load(await SaveProjectAsync());
@@ -95,7 +93,7 @@ public class ExportSetupWindowTests : WindowTest
             await Until(() => Status == "Export finished.", 120);
             Click("NewButton");
             await Until(() => Rows == 0);
-            Assert.Equal((1, 5, ""), (Box<ComboBox>("CodecBox").SelectedIndex, Box<ComboBox>("ResolutionBox").SelectedIndex, Box<TextBox>("OutputPathBox").Text));
+            Assert.Equal((1, 5, ""), (Get<ComboBox>("CodecBox").SelectedIndex, Get<ComboBox>("ResolutionBox").SelectedIndex, Get<TextBox>("OutputPathBox").Text));
         });
         var result = Media.Probe(output);
         Assert.Equal(("hevc", 480, 480), (result.Video!.Codec, result.Video.Width, result.Video.Height));
@@ -145,7 +143,7 @@ public class ExportSetupWindowTests : WindowTest
         {
             await OpenAsync(Media.B);
             await Until(() => Rows == 1);
-            Box<TextBox>("OutputPathBox").Text = Path.Join(Media.NewFolder("crash"), "b.mp4");
+            Get<TextBox>("OutputPathBox").Text = Path.Join(Media.NewFolder("crash"), "b.mp4");
             Click("ExportButton");
             await Until(() => Status == "Export finished.");
             var crashed = W;
@@ -226,7 +224,7 @@ public class ExportSetupWindowTests : WindowTest
             Assert.True(Directory.Exists(Path.Join(Data, "LightCut", "logs")));
             Assert.True(File.Exists(Log.CurrentFile));
 
-            Box<TextBox>("OutputPathBox").Text = Path.Join(Media.NewFolder("log"), "b.mp4");
+            Get<TextBox>("OutputPathBox").Text = Path.Join(Media.NewFolder("log"), "b.mp4");
             Click("ExportButton");
             await Until(() => Status == "Export finished.");
             Click("LogButton");

@@ -10,8 +10,6 @@ public class ExportWindowTests : WindowTest
 {
     internal static readonly string Long = Media.Make("long-window.mp4", 130, "320x240");
 
-    string Status => Get<TextBlock>("StatusText").Text ?? "";
-
     [Fact]
     public void Export_asks_what_it_must_and_writes_the_result()
     {
@@ -46,7 +44,7 @@ public class ExportWindowTests : WindowTest
             Assert.Equal(6, Media.Probe(output).Duration, 0);
 
             Click("RevealResultButton");
-            Assert.Contains("xdg-open " + folder, StubCalls);
+            await Until(() => StubCalls.Contains("xdg-open " + folder));
         });
     }
 

@@ -73,6 +73,8 @@ public abstract class WindowTest : IDisposable
         while (DateTime.Now < end) { Dispatcher.UIThread.RunJobs(); await Task.Delay(20); }
     }
 
+    protected string Status => Get<TextBlock>("StatusText").Text ?? "";
+
     protected int Rows => (Get<DataGrid>("ClipGrid").ItemsSource as System.Collections.ICollection)?.Count ?? 0;
 
     /// <summary>A key pressed while no text box has the focus.</summary>
