@@ -70,6 +70,39 @@ public class ProjectWindowTests : WindowTest
     }
 
     [Fact]
+    public void A_project_whose_video_is_gone_opens_with_a_warning_and_the_row_says_so()
+    {
+        var copy = Path.Join(Media.NewFolder("gone"), "gone.mp4");
+        File.Copy(Media.A, copy);
+        var path = ProjectOf(copy);
+        File.Delete(copy);
+        Ui(async () =>
+        {
+            await OpenAsync();
+            Pickers.Answers.Enqueue([path]);
+            Click("OpenButton");
+            Assert.Contains("Missing: " + copy, await AnswerAsync("Some source videos are missing or changed", "OK"));
+            var row = (ClipRow)((System.Collections.IList)Get<DataGrid>("ClipGrid").ItemsSource!)[0]!;
+            Assert.Equal("⚠ The source file is missing", row.StatusText);
+            await Until(() => Get<Border>("ValidationBanner").IsVisible);
+            Assert.Equal($"Clip 1: the source file is missing: {copy}", Get<TextBlock>("ValidationText").Text);
+        });
+    }
+
+    [Fact]
+    public void Settings_survive_a_broken_file_and_the_recent_list_stays_short()
+    {
+        Directory.CreateDirectory(Path.Join(Data, "LightCut"));
+        File.WriteAllText(Path.Join(Data, "LightCut", "settings.json"), "{ broken");
+        Assert.Equal(1400, AppSettings.Load().WindowWidth);
+        var recent = new List<string>();
+        for (int i = 0; i < 12; i++) AppSettings.AddRecent(recent, $"/p/{i}.lcproj");
+        AppSettings.AddRecent(recent, "/p/5.lcproj");
+        Assert.Equal(10, recent.Count);
+        Assert.Equal(["/p/5.lcproj", "/p/11.lcproj", "/p/10.lcproj"], recent.Take(3));
+    }
+
+    [Fact]
     public void New_asks_about_unsaved_changes()
     {
         Ui(async () =>

@@ -66,6 +66,27 @@ public class ResumeTests
     }
 
     [Fact]
+    public void A_failed_piece_fails_the_export_and_the_next_run_reuses_what_was_done()
+    {
+        var folder = Media.NewFolder("fail");
+        var second = Path.Join(folder, "second.mp4");
+        File.Copy(Media.B, second);
+        var proj = Path.Join(folder, "two.lcproj");
+        Assert.Equal(0, _cli.Run("new", Media.A, second, "-o", proj).Code);
+        File.WriteAllText(second, "this is no video any more");
+
+        var r = _cli.Run("render", proj, "--exact");
+        Assert.Equal(1, r.Code);
+        Assert.Contains("Export failed: Clip 2", r.Err);
+        Assert.Contains("1 pieces done", _cli.Run("pending").Out);
+
+        File.Copy(Media.B, second, overwrite: true);
+        r = _cli.Run("render", proj, "--exact");
+        Assert.Equal(0, r.Code);
+        Assert.Contains("— 1 pieces re-used", r.Out);
+    }
+
+    [Fact]
     public void Discard_deletes_the_temporary_files()
     {
         var (proj, _) = StoppedRender();
