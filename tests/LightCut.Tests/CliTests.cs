@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using LightCut.Core;
 
 namespace LightCut.Tests;
@@ -186,20 +185,14 @@ public class CliTests
     [Fact]
     public void Install_ffmpeg_fetches_a_copy_that_is_then_used()
     {
-        var psi = new ProcessStartInfo("python3") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-        psi.ArgumentList.Add(Path.Join(Cli.Repo, "stubs", "ffmpeg-download-server.py"));
-        using var server = Process.Start(psi)!;
-        try
-        {
-            _cli.Env[FFmpegInstaller.UrlVariable] = server.StandardOutput.ReadLine()!;
-            var r = _cli.Run("install-ffmpeg");
-            Assert.Equal(0, r.Code);
-            var own = Path.Join(_cli.Data, "LightCut", "ffmpeg", "ffmpeg");
-            Assert.Contains("Installed: " + own, r.Out);
-            var log = Path.Join(_cli.Data, "info.log");
-            Assert.Equal(0, _cli.Run("info", Media.A, "--log", log).Code);
-            Assert.Contains("ffmpeg: " + own, File.ReadAllText(log));
-        }
-        finally { server.Kill(); }
+        using var server = new DownloadServer();
+        _cli.Env[FFmpegInstaller.UrlVariable] = server.Url;
+        var r = _cli.Run("install-ffmpeg");
+        Assert.Equal(0, r.Code);
+        var own = Path.Join(_cli.Data, "LightCut", "ffmpeg", "ffmpeg");
+        Assert.Contains("Installed: " + own, r.Out);
+        var log = Path.Join(_cli.Data, "info.log");
+        Assert.Equal(0, _cli.Run("info", Media.A, "--log", log).Code);
+        Assert.Contains("ffmpeg: " + own, File.ReadAllText(log));
     }
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Avalonia.Controls;
 using Avalonia.VisualTree;
 using Avalonia.Interactivity;
@@ -171,10 +170,8 @@ public class ExportSetupWindowTests : WindowTest
         var lone = Media.NewFolder("lone");
         File.Copy(Media.FFmpeg.FFmpegPath, Path.Join(lone, "ffmpeg"));
         new AppSettings { FFmpegPath = lone }.Save();
-        var psi = new ProcessStartInfo("python3") { UseShellExecute = false, RedirectStandardOutput = true };
-        psi.ArgumentList.Add(Path.Join(Cli.Repo, "stubs", "ffmpeg-download-server.py"));
-        using var server = Process.Start(psi)!;
-        Environment.SetEnvironmentVariable(FFmpegInstaller.UrlVariable, server.StandardOutput.ReadLine());
+        using var server = new DownloadServer();
+        Environment.SetEnvironmentVariable(FFmpegInstaller.UrlVariable, server.Url);
         try
         {
             Ui(async () =>
@@ -205,7 +202,6 @@ public class ExportSetupWindowTests : WindowTest
         finally
         {
             Environment.SetEnvironmentVariable(FFmpegInstaller.UrlVariable, null);
-            server.Kill();
         }
     }
 

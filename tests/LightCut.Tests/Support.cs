@@ -82,3 +82,24 @@ public static class Media
 
     public static FFmpeg FFmpeg => FF;
 }
+
+/// <summary>The stand-in download server of stubs/, running for one test.</summary>
+public sealed class DownloadServer : IDisposable
+{
+    readonly Process _server;
+    public string Url { get; }
+
+    public DownloadServer()
+    {
+        var psi = new ProcessStartInfo("python3") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        psi.ArgumentList.Add(Path.Join(Cli.Repo, "stubs", "ffmpeg-download-server.py"));
+        _server = Process.Start(psi)!;
+        Url = _server.StandardOutput.ReadLine()!;
+    }
+
+    public void Dispose()
+    {
+        _server.Kill();
+        _server.Dispose();
+    }
+}
