@@ -445,20 +445,9 @@ internal static class Program
         return 0;
     }
 
-    public static double ParseTime(string s)
-    {
-        s = s.Trim();
-        // Accepts seconds, m:s or h:m:s with an optional '.' or ',' fraction on the last part.
-        // Fields are not range-checked: "1:75" gives 135.
-        if (!System.Text.RegularExpressions.Regex.IsMatch(s, @"^\d+(:\d{1,2}){0,2}([.,]\d+)?$"))
-            throw new ArgumentException("Invalid time: " + s);
-        s = s.Replace(',', '.');
-        double value = 0;
-        // Each part shifts the total by 60. "01:02:03.5" gives (1*60+2)*60+3.5 = 3723.5.
-        foreach (var part in s.Split(':'))
-            value = value * 60 + double.Parse(part, CultureInfo.InvariantCulture);
-        return value;
-    }
+    /// <summary>Seconds, m:s or h:m:s with an optional '.' or ',' fraction, as TimeText reads them.</summary>
+    public static double ParseTime(string s) =>
+        TimeText.Parse(s) ?? throw new ArgumentException("Invalid time: " + s.Trim());
 
     private sealed class Args
     {

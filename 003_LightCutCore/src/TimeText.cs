@@ -21,6 +21,8 @@ public static class TimeText
     {
         var s = (text ?? "").Trim();
         if (!Regex.IsMatch(s, @"^\d+(:\d{1,2}){0,2}([.,]\d+)?$")) return null;
+        // Fields are not range-checked: "1:75" gives 135. Each part shifts the total by 60, so
+        // "01:02:03.5" gives (1*60+2)*60+3.5 = 3723.5.
         double value = 0;
         foreach (var part in s.Replace(',', '.').Split(':'))
             value = value * 60 + double.Parse(part, CultureInfo.InvariantCulture);
