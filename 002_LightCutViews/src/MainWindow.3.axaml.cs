@@ -97,8 +97,9 @@ public partial class MainWindow
     void ApplyInOutBoxes()
     {
         if (_loading || Sel is not { } c) return;
-        var i = TimeText.Parse(InBox.Text);
-        var o = TimeText.Parse(OutBox.Text);
+        // Typed times are clamped to the source first, so the checks below see the stored values.
+        var i = TimeText.Parse(InBox.Text) is { } ti ? Math.Clamp(ti, 0, c.SourceDuration) : (double?)null;
+        var o = TimeText.Parse(OutBox.Text) is { } to ? Math.Clamp(to, 0, c.SourceDuration) : (double?)null;
         var changed = false;
         // Differences under 4 ms count as formatting noise, not an edit.
         if (i is { } vi && Math.Abs(vi - c.In) > 0.004)

@@ -274,9 +274,10 @@ public partial class MainWindow
         foreach (var t in mini.Texts)
         {
             // Text and blur times are shifted by sourceTime so they stay in place now that the
-            // clip starts at the playhead. An End of 0 or less is never shifted.
+            // clip starts at the playhead. An End of 0 or less is never shifted; a positive End
+            // is floored at 0.01, so a text that ended before the playhead is dropped below.
             t.Start -= sourceTime;
-            if (t.End > 0) t.End -= sourceTime;
+            if (t.End > 0) t.End = Math.Max(0.01, t.End - sourceTime);
         }
         // Texts that ended before the preview start are dropped. The rest are then clamped so none
         // starts before 0.

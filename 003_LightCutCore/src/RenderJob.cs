@@ -31,12 +31,12 @@ public sealed class RenderJob
         if (mine.Count == 0)
             return null;
         var weight = mine.Sum(p => p.Segment.Weight);
-        // Succeeded and reused pieces count at full weight whatever their Progress says; others
-        // count by Progress. With weights 2 and 1, the first succeeded and the second at 0.5, the
+        // Done and reused pieces count at full weight whatever their Progress says; others
+        // count by Progress. With weights 2 and 1, the first done and the second at 0.5, the
         // result is (2 + 0.5) / 3 ≈ 0.83.
         var done = mine.Sum(p => p.Segment.Weight * (p.Status is PieceStatus.Done or PieceStatus.Reused ? 1 : p.Progress));
-        // Failed outranks Running, which outranks everything else. Succeeded is reported only when
-        // every piece succeeded or was reused.
+        // Failed outranks Running, which outranks everything else. Done is reported only when
+        // every piece is done or was reused.
         var status = mine.Any(p => p.Status == PieceStatus.Failed) ? PieceStatus.Failed
             : mine.Any(p => p.Status == PieceStatus.Running) ? PieceStatus.Running
             : mine.All(p => p.Status is PieceStatus.Done or PieceStatus.Reused) ? PieceStatus.Done

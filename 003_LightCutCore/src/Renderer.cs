@@ -73,6 +73,7 @@ public sealed class Renderer
         // A new job object replaces the previous one, so readers of Job see this run from the
         // start.
         var job = Job = new RenderJob { Status = RenderStatus.Preparing, Started = DateTime.Now, Phase = "Preparing…" };
+        _workLog = null;   // the previous run's work log, until this run's folder is known
         RenderPlan? plan = null;
         KeepAwake? awake = null;
         var runStart = DateTime.Now;

@@ -105,12 +105,17 @@ public class ExportSetupWindowTests : WindowTest
         {
             await OpenAsync(Media.A);
             await Until(() => Rows == 1);
+            Click("TextAddButton");
+            Get<TextBox>("TextContentBox").Text = "Gone";
+            Type("TextEndBox", "1");
             Type("PositionBox", "3");
             Click("PreviewClipButton");
             await Until(() => Status.StartsWith("No program found to open preview-"), 120);
         });
         var clip = Directory.GetFiles(Path.Join(Path.GetTempPath(), "LightCut-preview"), "preview-*.mp4").Single();
         Assert.Equal(5, Media.Probe(clip).Duration, 0);
+        // The text ended before the playhead, so the preview has none.
+        Assert.DoesNotContain(File.ReadLines(Log.CurrentFile), l => l.Contains("LightCut-preview") && l.Contains("drawtext"));
     }
 
     [Fact]
