@@ -307,7 +307,7 @@ internal static class Program
             Console.Error.WriteLine("Log: " + Log.CurrentFile);
             return 1;
         }
-        // Started and Finished are expected to be set once the status is Completed.
+        // Started and Finished are expected to be set once the status is Done.
         Console.WriteLine($"Done: {job.OutputPath} ({Format.Size(job.OutputSize)}, {Format.Eta(job.Finished!.Value - job.Started!.Value)})"
             + (job.ReusedPieces > 0 ? $" — {job.ReusedPieces} pieces re-used" : ""));
         // The power action runs only after a successful export.
@@ -423,7 +423,7 @@ internal static class Program
             // The project is loaded from the copy in the work dir, and ApplyExportOptions is not
             // called. Export options on the resume line are ignored; only --fresh, --screen-on and
             // --when-done apply.
-            var project = Project.Load(Path.Join(e.WorkDir, "project.lcproj"));
+            var project = Project.Load(Path.Join(e.WorkDir, RenderManifest.ProjectFileName));
             int code = await RenderAsync(ff, project, a, ct);
             // Keeps the last non-zero code and still goes on to the remaining entries.
             if (code != 0)

@@ -35,12 +35,12 @@ public static class ClipFilters
             // Blurs wholly outside this segment's window are skipped and add no split.
             if (end <= offset || blur.Start >= offset + segDuration + 1) continue;
 
-            var part = g.NewLabel("bb");
-            var blurred = g.NewLabel("bt");
-            var crop = g.NewLabel("bl");
+            var untouched = g.NewLabel("bb");
+            var cutout = g.NewLabel("bt");
+            var blurred = g.NewLabel("bl");
             var merged = g.NewLabel("bo");
             // One copy stays untouched; the other is cropped and blurred, then laid back over it.
-            g.Add($"[{current}]split=2[{part}][{blurred}]");
+            g.Add($"[{current}]split=2[{untouched}][{cutout}]");
 
             string filter;
             if (blur.Pixelate)
@@ -60,13 +60,13 @@ public static class ClipFilters
                 int cr = Math.Clamp(lr / 2, 1, Math.Max(1, lum / 4 - 1));
                 filter = $"boxblur=lr={lr}:lp=3:cr={cr}:cp=3";
             }
-            g.Add($"[{blurred}]crop={r.W}:{r.H}:{r.X}:{r.Y},{filter}[{crop}]");
+            g.Add($"[{cutout}]crop={r.W}:{r.H}:{r.X}:{r.Y},{filter}[{blurred}]");
 
             // With neither Start nor End set, the blur has no enable window and stays on.
             string timeline = blur.Start <= 0 && blur.End <= 0
                 ? ""
                 : ":enable=" + Esc.Value($"between(t,{F(blur.Start)},{F(end)})");
-            g.Add($"[{part}][{crop}]overlay={r.X}:{r.Y}{timeline}[{merged}]");
+            g.Add($"[{untouched}][{blurred}]overlay={r.X}:{r.Y}{timeline}[{merged}]");
             current = merged;
         }
 
@@ -267,7 +267,7 @@ public static class ClipFilters
         double speed = Math.Clamp(c.Speed, 0.25, 4);
         double outDur = c.OutputDuration;
         // Resampling to 48 kHz comes first so that atempo and the final aformat all see one rate.
-        var f = new List<string> { "aresample=48000:async=1:first_pts=0" };
+        var f = new List<string> { $"aresample={RenderPlanner.SampleRate}:async=1:first_pts=0" };
         f.AddRange(Atempo(speed));
         f.Add("asetpts=PTS-STARTPTS+" + F(offset) + "/TB");
         if (Math.Abs(c.VolumeDb) > 1e-6) f.Add("volume=" + F(Math.Clamp(c.VolumeDb, -60, 30)) + "dB");
@@ -287,7 +287,7 @@ public static class ClipFilters
     private static IEnumerable<string> ExactLength(long samples) =>
     [
         // One canonical format for every segment feeding xfade/concat, whatever the inputs were.
-        "aformat=sample_fmts=s16:sample_rates=48000:channel_layouts=stereo",
+        $"aformat=sample_fmts=s16:sample_rates={RenderPlanner.SampleRate}:channel_layouts=stereo",
         "asetpts=PTS-STARTPTS",
         "apad",
         // apad extends a short input; atrim caps it at the exact sample count.

@@ -48,17 +48,17 @@ public sealed class Preview
         clipTime = Math.Clamp(clipTime, 0, Math.Max(0, c.OutputDuration - 0.001));
 
         var aux = new AuxFiles(_auxDir);
-        var inputs = new List<string>();
+        var warnings = new List<string>();
         var g = new Graph();
 
         // Two seconds of the source from the position — deinterlace and stabilisation need neighbours.
-        double startOut = c.In + clipTime * Math.Clamp(c.Speed, 0.25, 4);
+        double sourceStart = c.In + clipTime * Math.Clamp(c.Speed, 0.25, 4);
         // Clip time becomes source time through the same clamped speed as OutputDuration. For
         // example, In 10, clipTime 3 and Speed 2 give a seek to 16 s.
         var args = new List<string>
         {
             "-hide_banner", "-nostdin", "-v", "error",
-            "-ss", Inv.F(startOut, "0.######"), "-t", "2",
+            "-ss", Inv.F(sourceStart, "0.######"), "-t", "2",
             "-i", c.SourcePath
         };
         int wm = -1;
@@ -69,7 +69,7 @@ public sealed class Preview
             wm = 1;
         }
 
-        string v = ClipFilters.Video(g, c.SourceVideoIndex >= 0 ? $"0:{c.SourceVideoIndex}" : "0:v:0", c, frame, clipTime, 1, _ff, aux, inputs);
+        string v = ClipFilters.Video(g, c.SourceVideoIndex >= 0 ? $"0:{c.SourceVideoIndex}" : "0:v:0", c, frame, clipTime, 1, _ff, aux, warnings);
         if (wm >= 0) v = ClipFilters.Watermark(g, v, "1:v", p.Watermark, frame);
         // The "null" filter only renames the chain's end to "vout", so "-map [vout]" works even
         // when the clip adds no filters.

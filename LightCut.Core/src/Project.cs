@@ -335,7 +335,7 @@ public sealed class Project
             if (!File.Exists(c.SourcePath)) return $"Clip {i + 1}: the source file is missing: {c.SourcePath}";
             // Trims shorter than 0.05 s are rejected. The check uses the source span, before speed
             // is applied.
-            if (c.Out - c.In < 0.05) return $"Clip {i + 1} ({c.FileName}) is too short — check its start and end.";
+            if (c.Out - c.In < Timeline.MinLength) return $"Clip {i + 1} ({c.FileName}) is too short — check its start and end.";
             // Clips without video are allowed only for audio-only exports.
             if (!Export.IsAudioOnly && c.SourceWidth <= 0) return $"Clip {i + 1} ({c.FileName}) has no video.";
         }

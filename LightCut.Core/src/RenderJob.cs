@@ -130,7 +130,7 @@ public static class PendingRenders
         {
             // Only folders whose path ends in ".lightcut-work" are deleted; any other path is left
             // on disk.
-            if (Directory.Exists(workDir) && workDir.EndsWith(".lightcut-work"))
+            if (Directory.Exists(workDir) && workDir.EndsWith(RenderPlanner.WorkSuffix))
                 Directory.Delete(workDir, true);
         }
         catch (Exception e) { Log.Warn($"Could not delete {workDir}: {e.Message}"); }

@@ -623,8 +623,8 @@ public static class RenderPlanner
         }
         // The graph text is empty when there is neither music nor normalisation. The join then
         // maps the concatenated audio directly.
-        string aoutLabel = g.ToString();
-        if (aoutLabel.Length > 0) cmd.AddRange(["-filter_complex", aoutLabel]);
+        string graph = g.ToString();
+        if (graph.Length > 0) cmd.AddRange(["-filter_complex", graph]);
 
         if (!audioOnly)
         {
@@ -633,7 +633,7 @@ public static class RenderPlanner
             if ((plan.VideoEncoder.Contains("265") || plan.VideoEncoder.StartsWith("hevc")) && e.Format is OutputFormat.Mp4 or OutputFormat.Mov)
                 cmd.AddRange(["-tag:v", "hvc1"]); // Apple players require the hvc1 tag for HEVC in MP4/MOV.
         }
-        cmd.AddRange(["-map", aoutLabel.Length > 0 ? "[aout]" : "0:a:0"]);
+        cmd.AddRange(["-map", graph.Length > 0 ? "[aout]" : "0:a:0"]);
         switch (e.Format)
         {
             case OutputFormat.Mp3:

@@ -56,7 +56,7 @@ public sealed class Renderer
         // The flag also suspends the next process started while paused.
         if (p is not null) ProcessControl.Suspend(p);
         if (Job.Status == RenderStatus.Running) Job.Status = RenderStatus.Paused;
-        L("INFO", "Paused");
+        LogLine("INFO", "Paused");
     }
 
     public void Resume()
@@ -65,7 +65,7 @@ public sealed class Renderer
         var p = _process;
         if (p is not null) ProcessControl.Resume(p);
         if (Job.Status == RenderStatus.Paused) Job.Status = RenderStatus.Running;
-        L("INFO", "Resumed");
+        LogLine("INFO", "Resumed");
     }
 
     public async Task RunAsync(Project project, CancellationToken ct)
@@ -81,8 +81,8 @@ public sealed class Renderer
         try
         {
             var exp = project.Export;
-            var key = project.Validate();
-            if (key is not null) throw new ConversionException(key);
+            var problem = project.Validate();
+            if (problem is not null) throw new ConversionException(problem);
 
             // Files that changed on disk are worth a warning — their working copies are rebuilt.
             foreach (var w in project.ChangedSources()) job.Warnings.Add(w);
@@ -106,10 +106,10 @@ public sealed class Renderer
             Directory.CreateDirectory(plan.WorkDir);
             _workLog = Path.Join(plan.WorkDir, "render.log");
 
-            L("INFO", "===== Export started: " + plan.OutputPath);
-            L("INFO", "  " + plan.Summary());
+            LogLine("INFO", "===== Export started: " + plan.OutputPath);
+            LogLine("INFO", "  " + plan.Summary());
             foreach (var w in plan.Warnings.Concat(job.Warnings).Distinct())
-                L("WARN", "  " + w);
+                LogLine("WARN", "  " + w);
 
             // Plan warnings are added once each, skipping any the job already has.
             job.Warnings.AddRange(plan.Warnings.Distinct().Where(w => !job.Warnings.Contains(w)));
@@ -133,7 +133,7 @@ public sealed class Renderer
             manifest.Completed = false;
             // The project file goes with the run, so the pass can be found and continued in a
             // later session without the list of projects having to stay in the settings.
-            plan.Project.Save(Path.Join(plan.WorkDir, "project.lcproj"));
+            plan.Project.Save(Path.Join(plan.WorkDir, RenderManifest.ProjectFileName));
             // The manifest is saved before any rendering, so the work folder can be resumed even
             // if the first piece fails.
             manifest.Save(plan.WorkDir);
@@ -169,7 +169,7 @@ public sealed class Renderer
             if (!plan.Project.Export.KeepTempFiles)
             {
                 try { Directory.Delete(plan.WorkDir, recursive: true); }
-                catch (Exception e) { L("WARN", "Could not delete the temporary folder: " + e.Message); }
+                catch (Exception e) { LogLine("WARN", "Could not delete the temporary folder: " + e.Message); }
             }
 
             job.OutputSize = new FileInfo(plan.OutputPath).Length;
@@ -178,7 +178,7 @@ public sealed class Renderer
             job.Finished = DateTime.Now;
             job.Status = RenderStatus.Done;
             job.Phase = "Done";
-            L("INFO", $"===== Export done in {Format.Eta(job.Finished.Value - job.Started!.Value)}: {plan.OutputPath} ({Format.Size(job.OutputSize)})"
+            LogLine("INFO", $"===== Export done in {Format.Eta(job.Finished.Value - job.Started!.Value)}: {plan.OutputPath} ({Format.Size(job.OutputSize)})"
                 + (job.ReusedPieces > 0 ? $", {job.ReusedPieces} pieces re-used from an earlier run" : ""));
         }
         catch (OperationCanceledException)
@@ -187,7 +187,7 @@ public sealed class Renderer
             job.Phase = "Stopped";
             job.Finished = DateTime.Now;
             // The manifest still records which pieces finished — the next export resumes there.
-            L("WARN", "Export stopped by the user — finished pieces are kept, the export can be resumed.");
+            LogLine("WARN", "Export stopped by the user — finished pieces are kept, the export can be resumed.");
             SaveError(plan, "Stopped");
             // Cancellation is rethrown. All other exceptions end here, are recorded on the job and
             // are not rethrown.
@@ -201,7 +201,7 @@ public sealed class Renderer
             job.Error = e is ConversionException or IOException ? e.Message : e.GetType().Name + ": " + e.Message;
             job.Phase = "Failed";
             job.Finished = DateTime.Now;
-            L("ERROR", "Export failed: " + (e is ConversionException ? e.Message : e.ToString()));
+            LogLine("ERROR", "Export failed: " + (e is ConversionException ? e.Message : e.ToString()));
             SaveError(plan, job.Error);
         }
         finally
@@ -262,7 +262,7 @@ public sealed class Renderer
             }
 
             job.ReusedPieces = job.Pieces.Count(p => p.Status == PieceStatus.Reused);
-            if (job.ReusedPieces > 0) L("INFO", $"  Resuming: {job.ReusedPieces} of {job.Pieces.Count} pieces are already done");
+            if (job.ReusedPieces > 0) LogLine("INFO", $"  Resuming: {job.ReusedPieces} of {job.Pieces.Count} pieces are already done");
 
             // Anything in the folder that no longer matches the plan is removed.
             var valid = job.Pieces.Select(p => Path.GetFileName(p.Segment.FilePath)).ToHashSet();
@@ -293,7 +293,7 @@ public sealed class Renderer
                 while (piece.Attempts <= MaxAttempts)
                 {
                     CheckPieceSpace(plan, s);
-                    L("INFO", $"PIECE {s.Index + 1}/{job.Pieces.Count} {s.Description} (attempt {piece.Attempts})");
+                    LogLine("INFO", $"PIECE {s.Index + 1}/{job.Pieces.Count} {s.Description} (attempt {piece.Attempts})");
 
                     var r = await RunFFmpegAsync(job, s.Args, s.Frames / plan.Frame.Fps.Value, s.Kind,
                         f =>
@@ -322,9 +322,9 @@ public sealed class Renderer
 
                     TryDelete(s.TempPath);
                     ct.ThrowIfCancellationRequested();
-                    L("WARN", "  Piece failed: " + error);
+                    LogLine("WARN", "  Piece failed: " + error);
                     if (job.LastFFmpegOutput.Length > 0)
-                        L("WARN", "  ffmpeg output:\n    " + job.LastFFmpegOutput.Replace("\n", "\n    "));
+                        LogLine("WARN", "  ffmpeg output:\n    " + job.LastFFmpegOutput.Replace("\n", "\n    "));
 
                     // A failing hardware encoder switches the remaining pieces to the CPU — a
                     // dead GPU must not turn into a dead export — but never when a frozen
@@ -332,7 +332,7 @@ public sealed class Renderer
                     if (plan.Hardware != HwAccel.None && project.Export.FallbackToSoftware && !r.Stalled)
                     {
                         var msg = FFmpeg.HwName(plan.Hardware) + " failed (" + error + ") — continuing with the CPU encoder.";
-                        L("WARN", "  " + msg);
+                        LogLine("WARN", "  " + msg);
                         job.Warnings.Add(msg);
                         // The CPU plan replaces the whole plan. The restart recomputes the total
                         // weight, the reuse check and the cleanup from the new segments.
@@ -347,7 +347,7 @@ public sealed class Renderer
                     if (r.Permanent) break;     // a fault in the project — retrying cannot help
                     if (piece.Attempts < MaxAttempts)
                     {
-                        L("INFO", "  Trying again in 3 seconds…");
+                        LogLine("INFO", "  Trying again in 3 seconds…");
                         await Task.Delay(3000, ct);
                     }
                     piece.Attempts++;
@@ -389,7 +389,7 @@ public sealed class Renderer
         var reused = job.Pieces.Where(p => p.Status == PieceStatus.Reused).Sum(p => p.Segment.Weight);
         for (var attempt = 1; attempt <= MaxAttempts; attempt++)
         {
-            L("INFO", $"FINAL {final.Description} (attempt {attempt})");
+            LogLine("INFO", $"FINAL {final.Description} (attempt {attempt})");
             // A leftover temp output is removed before each attempt.
             TryDelete(plan.TempOutputPath);
             var r = await RunFFmpegAsync(job, final.Args, final.Duration, final.Kind,
@@ -410,9 +410,9 @@ public sealed class Renderer
 
             TryDelete(plan.TempOutputPath);
             ct.ThrowIfCancellationRequested();
-            L("WARN", "  Failed: " + error);
+            LogLine("WARN", "  Failed: " + error);
             if (job.LastFFmpegOutput.Length > 0)
-                L("WARN", "  ffmpeg output:\n    " + job.LastFFmpegOutput.Replace("\n", "\n    "));
+                LogLine("WARN", "  ffmpeg output:\n    " + job.LastFFmpegOutput.Replace("\n", "\n    "));
 
             if (r.Permanent) break;
             if (attempt < MaxAttempts) await Task.Delay(3000, ct);
@@ -444,7 +444,7 @@ public sealed class Renderer
         SegmentKind kind, Action<double> progress, Action<double> speed, CancellationToken ct)
     {
         job.CurrentCommand = FFmpeg.CommandLine(_ff.FFmpegPath, args);
-        L("INFO", "  " + job.CurrentCommand);
+        LogLine("INFO", "  " + job.CurrentCommand);
 
         var psi = new ProcessStartInfo(_ff.FFmpegPath)
         {
@@ -498,7 +498,7 @@ public sealed class Renderer
                     if (DateTime.UtcNow - lastAdvance > StallTimeout)
                     {
                         stalled = true;
-                        L("WARN", $"  ffmpeg made no progress for {StallTimeout.TotalMinutes:0} minutes — restarting it");
+                        LogLine("WARN", $"  ffmpeg made no progress for {StallTimeout.TotalMinutes:0} minutes — restarting it");
                         try { if (!p.HasExited) p.Kill(entireProcessTree: true); } catch { }
                         break;
                     }
@@ -602,7 +602,7 @@ public sealed class Renderer
         {
             if (!info.Audio.Any()) throw new ConversionException("the piece has no audio");
             // Example: 96000 samples at 48000 Hz is 2 s.
-            double expected = audioOnly ? s.Samples / 48000.0 : s.Frames / plan.Frame.Fps.Value;
+            double expected = audioOnly ? (double)s.Samples / RenderPlanner.SampleRate : s.Frames / plan.Frame.Fps.Value;
             // Example: at 25 fps, 3 frames is 0.12 s, so the 0.35 s floor applies.
             double tol = Math.Max(0.35, 3.0 / plan.Frame.Fps.Value);
             // A probe that reports no duration skips the length check.
@@ -629,7 +629,7 @@ public sealed class Renderer
         else if (Math.Abs(info.Duration - expected) > Math.Max(1, expected * 0.01))
             throw new ConversionException($"Verification failed: the result is {info.Duration:0.0} s long instead of {expected:0.0} s");
 
-        L("INFO", "  Verified: " + info.Summary + ", " + Format.Duration(TimeSpan.FromSeconds(info.Duration)));
+        LogLine("INFO", "  Verified: " + info.Summary + ", " + Format.Duration(TimeSpan.FromSeconds(info.Duration)));
     }
 
     // --- disk space ---------------------------------------------------
@@ -661,7 +661,7 @@ public sealed class Renderer
         {
             var msg = "Disk space is tight: " + detail + ".";
             job.Warnings.Add(msg);
-            L("WARN", "  " + msg);
+            LogLine("WARN", "  " + msg);
         }
     }
 
@@ -691,7 +691,7 @@ public sealed class Renderer
         try { if (File.Exists(path)) File.Delete(path); } catch { }
     }
 
-    private void L(string level, string message)
+    private void LogLine(string level, string message)
     {
         Log.Write(level, message);
         if (_workLog is null) return;

@@ -106,13 +106,13 @@ public partial class MainWindow
         {
             // The start must stay at least 0.05 s before the end, using the newly typed end if it
             // parsed. With Out at 10, an In of 9.96 is rejected.
-            if (vi < (o ?? c.Out) - 0.05) { c.In = Math.Clamp(vi, 0, c.SourceDuration); changed = true; }
+            if (vi < (o ?? c.Out) - Timeline.MinLength) { c.In = Math.Clamp(vi, 0, c.SourceDuration); changed = true; }
             else StatusText.Text = "The start must be before the end.";
         }
         if (o is { } vo && Math.Abs(vo - c.Out) > 0.004)
         {
             // This compares against c.In, which may already have been changed just above.
-            if (vo > c.In + 0.05) { c.Out = Math.Clamp(vo, 0, c.SourceDuration); changed = true; }
+            if (vo > c.In + Timeline.MinLength) { c.Out = Math.Clamp(vo, 0, c.SourceDuration); changed = true; }
             else StatusText.Text = "The end must be after the start.";
         }
         // Always reloads, so rejected or unparseable input is replaced by the stored values.
@@ -185,10 +185,9 @@ public partial class MainWindow
         if (refreshList)
         {
             var was = _loading; _loading = true;
-            var idx = _textIndex;
             TextListBox.ItemsSource = Sel!.Texts.Select((x, i) =>
                 $"{i + 1}. {FirstLine(x.Text)}  ({TimeText.Seconds(x.Start)}–{(x.End > 0 ? TimeText.Seconds(x.End) : "end")} s)").ToList();
-            TextListBox.SelectedIndex = idx;
+            TextListBox.SelectedIndex = _textIndex;
             _loading = was;
         }
         ClipChanged();

@@ -64,11 +64,11 @@ public partial class MainWindow
                     // only shrinks. For example, anchor x=1800 in a 1920-wide frame dragging right
                     // with w=400 gives 120/400 = 0.3. The same factor is used on both axes to keep
                     // the ratio. Math.Max(1, …) guards a side that rounding made 0.
-                    double sPinch = Math.Min(1.0,
+                    double shrink = Math.Min(1.0,
                         Math.Min((b.Value.X < a.Value.X ? a.Value.X : clip.DisplayWidth  - a.Value.X)             / (double)Math.Max(1, w),
                                  (b.Value.Y < a.Value.Y ? a.Value.Y : clip.DisplayHeight - a.Value.Y) / (double)Math.Max(1, h)));
-                    w = (int)(w * sPinch);
-                    h = (int)(h * sPinch);
+                    w = (int)(w * shrink);
+                    h = (int)(h * shrink);
                     x = b.Value.X < a.Value.X ? a.Value.X - w : a.Value.X;
                     y = b.Value.Y < a.Value.Y ? a.Value.Y - h : a.Value.Y;
                 }
@@ -216,10 +216,10 @@ public partial class MainWindow
     private async Task OpenPathsAsync(List<string> paths)
     {
         // A project file (.lcproj) replaces everything — it is the whole work, not another video to combine
-        if (paths.FirstOrDefault(p => p.EndsWith(".lcproj", StringComparison.OrdinalIgnoreCase) && File.Exists(p)) is { } lcp)
+        if (paths.FirstOrDefault(p => p.EndsWith(".lcproj", StringComparison.OrdinalIgnoreCase) && File.Exists(p)) is { } projectFile)
         {
             if (!Exporting)
-                await OpenProjectAsync(lcp);
+                await OpenProjectAsync(projectFile);
             return;
         }
 

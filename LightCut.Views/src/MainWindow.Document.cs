@@ -151,8 +151,7 @@ public partial class MainWindow
         UpdateExportStates();
         // Switching the codec or acceleration path requires a quick probe; the resolved
         // value is then handled as an external change.
-        var hwKey = (_hwFor.Codec, _hwFor.Hw);
-        if (hwKey != (Ex.VideoCodec, Ex.HwAccel)) ResolveHardwareAsync();
+        if (_hwFor != (Ex.VideoCodec, Ex.HwAccel)) ResolveHardwareAsync();
         // only some changes alter the rendered look — don't re-render for the rest
         var lookKey = (_project.Clips.Count > 0 ? OutputFrame.For(_project).ToString() : "")
             + Ex.Fit + JsonSerializer.Serialize(_project.Watermark);

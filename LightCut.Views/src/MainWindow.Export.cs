@@ -137,7 +137,7 @@ public partial class MainWindow
 
         // A cut counts only if it moves by more than 1 s or cannot be copied at all. This matches
         // the "more than 1 s later" promise in the mode hint.
-        var bad = cuts.Where(k => k.Impossible || k.Shift > 1).ToList();
+        var bad = cuts.Where(k => k.Impossible || k.Shift > RenderPlanner.AutoMaxKeyframeShift).ToList();
         if (bad.Count == 0) return Ex.Mode;
 
         // A single clip with no keyframe removes the Fast choice, because lossless would then fail
@@ -178,7 +178,7 @@ public partial class MainWindow
     private void StopExport()
     {
         _powerCts?.Cancel();
-        _miniCts?.Cancel();
+        _previewClipCts?.Cancel();
         if (_renderCts is null) return;
         // Cancelling also stops the power countdown and a running preview, because the Stop button
         // is shared by all three.
@@ -253,7 +253,7 @@ public partial class MainWindow
 
     private async Task PreviewClipAsync()
     {
-        if (_ff is null || Sel is not { } clip || Exporting || _miniCts is not null) return;
+        if (_ff is null || Sel is not { } clip || Exporting || _previewClipCts is not null) return;
         ApplyPendingTextBoxes();
 
         // The preview starts at the playhead, but at least 0.5 s before the clip ends. Math.Max
@@ -309,12 +309,12 @@ public partial class MainWindow
         miniProject.Export.MusicFadeOut = 0;             // do not fade out in the middle of the preview clip
 
         var renderer = new Renderer(_ff) { LowPriority = false, Fresh = true, RegisterPending = false };
-        _miniCts = new CancellationTokenSource();
+        _previewClipCts = new CancellationTokenSource();
         PreviewClipButton.IsEnabled = false;
         StatusText.Text = "Making a 5-second preview…";
         try
         {
-            var token = _miniCts.Token;
+            var token = _previewClipCts.Token;
             var task = Task.Run(() => renderer.RunAsync(miniProject, token), CancellationToken.None);
             // Polls every 300 ms only to show the percentage. The await after the loop still
             // rethrows a failure or a cancellation from the task.
@@ -332,7 +332,7 @@ public partial class MainWindow
             else await Dialogs.Info(this, "Preview failed", renderer.Job.Error ?? "Unknown error");
         }
         catch (OperationCanceledException) { StatusText.Text = "Preview cancelled."; }
-        finally { _miniCts.Dispose(); _miniCts = null; UpdateEnabledStates(); }
+        finally { _previewClipCts.Dispose(); _previewClipCts = null; UpdateEnabledStates(); }
     }
 
     // ------------------------------------------------------------- Snapshot
@@ -421,7 +421,7 @@ public partial class MainWindow
             {
                 try
                 {
-                    var p = Project.Load(Path.Join(item.WorkDir, "project.lcproj"));
+                    var p = Project.Load(Path.Join(item.WorkDir, RenderManifest.ProjectFileName));
                     // The pending project is loaded before the current work is given up, so an
                     // unreadable one fails without touching it.
                     if (!await ConfirmDiscardAsync()) return;
@@ -496,7 +496,7 @@ public partial class MainWindow
                 Title = Format.Percent(job.Fraction) + " · LightCut";
                 PauseButton.Content = job.Status == RenderStatus.Paused ? "▶  Resume" : "⏸  Pause";
             }
-            else if (_powerCts is null && _miniCts is null && OverallProgress.IsVisible && !Exporting && !FFmpegBanner.IsVisible)
+            else if (_powerCts is null && _previewClipCts is null && OverallProgress.IsVisible && !Exporting && !FFmpegBanner.IsVisible)
                 OverallProgress.IsVisible = false;
         }
         catch (Exception ex) { Log.Warn("Refresh: " + ex.Message); }
@@ -534,12 +534,12 @@ public partial class MainWindow
     private void UpdateEnabledStates()
     {
         bool busy = Exporting, loaded = _ff is not null, hasClips = _project.Clips.Count > 0;
-        ExportButton.IsEnabled = loaded && !busy && hasClips && _miniCts is null;
+        ExportButton.IsEnabled = loaded && !busy && hasClips && _previewClipCts is null;
         PauseButton.IsEnabled = busy;
         if (!busy) PauseButton.Content = "⏸  Pause";
         // Stop also serves the power countdown and a running preview.
-        StopButton.IsEnabled = busy || _powerCts is not null || _miniCts is not null;
-        PreviewClipButton.IsEnabled = loaded && !busy && Sel is not null && _miniCts is null;
+        StopButton.IsEnabled = busy || _powerCts is not null || _previewClipCts is not null;
+        PreviewClipButton.IsEnabled = loaded && !busy && Sel is not null && _previewClipCts is null;
         AddVideosButton.IsEnabled = loaded && !busy;
         NewButton.IsEnabled = OpenButton.IsEnabled = RecentButton.IsEnabled = !busy;
         foreach (var b in new Control[] { MoveUpButton, MoveDownButton, DuplicateButton, RemoveButton, SplitButton })

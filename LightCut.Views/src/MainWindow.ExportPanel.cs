@@ -172,7 +172,7 @@ public partial class MainWindow
     private readonly struct FrameMap
     {
         public readonly double Scale; public readonly (double, double) Offset;
-        public FrameMap(double sc, (double, double) o) { Scale = sc; Offset = o; }
+        public FrameMap(double scale, (double, double) offset) { Scale = scale; Offset = offset; }
     }
 
     /// <summary>
@@ -180,20 +180,20 @@ public partial class MainWindow
     /// scale 0.5 with offset 20 gives left 70. Width and height never drop below 1 so a zero-size
     /// frame stays visible.
     /// </summary>
-    private void Stroke(LightCut.Core.Rect r, IBrush stroke, double thickness, IBrush? fill, in FrameMap a)
+    private void Stroke(LightCut.Core.Rect r, IBrush stroke, double thickness, IBrush? fill, in FrameMap map)
     {
         var rect = new Avalonia.Controls.Shapes.Rectangle
         {
-            Width = Math.Max(1, r.W * a.Scale), Height = Math.Max(1, r.H * a.Scale),
+            Width = Math.Max(1, r.W * map.Scale), Height = Math.Max(1, r.H * map.Scale),
             Stroke = stroke, StrokeThickness = thickness, Fill = fill
         };
-        Canvas.SetLeft(rect, a.Offset.Item1 + r.X * a.Scale);
-        Canvas.SetTop(rect, a.Offset.Item2 + r.Y * a.Scale);
+        Canvas.SetLeft(rect, map.Offset.Item1 + r.X * map.Scale);
+        Canvas.SetTop(rect, map.Offset.Item2 + r.Y * map.Scale);
         OverlayCanvas.Children.Add(rect);
     }
 
     /// <summary>Covers what is cut away: the part outside the crop frame.</summary>
-    private void Shade(double x, double y, double w, double h, in FrameMap a)
+    private void Shade(double x, double y, double w, double h, in FrameMap map)
     {
         // Takes canvas coordinates as given, unlike Stroke. Empty strips are skipped, as when the
         // crop frame touches an edge.

@@ -122,7 +122,7 @@ namespace LightCut.Views
             _powerCts?.Cancel();
             _previewCts?.Cancel();
             _filmCts?.Cancel();
-            _miniCts?.Cancel();
+            _previewClipCts?.Cancel();
             Autosave.Clear();
             _preview?.Cleanup();
 

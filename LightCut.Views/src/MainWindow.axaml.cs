@@ -38,7 +38,7 @@ namespace LightCut.Views
         private CancellationTokenSource _powerCts;
         private CancellationTokenSource _previewCts;
         private CancellationTokenSource _filmCts;
-        private CancellationTokenSource _miniCts;
+        private CancellationTokenSource _previewClipCts;
         private string _lastOutput;   // the finished output, if any
 
         // Document
