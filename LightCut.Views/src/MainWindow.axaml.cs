@@ -67,7 +67,5 @@ namespace LightCut.Views
         private string _filmFor;      // clip path the filmstrip belongs to
         private Point? _dragStart;
         private Size _lastOverlaySize;
-
-        private static Action<object> er;
     }
 }
